@@ -8,7 +8,7 @@ namespace Zalrorix.Launcher.APIs;
 
 public static class GMApi
 {
-    public static string BaseUrl => "https://api.example";
+    public static string BaseUrl { get; set; } = "https://api.example";
 
     /// <summary>
     /// inMemoryFiles may be null, in which case only disk files are sent; filePaths must not be

@@ -1,6 +1,5 @@
 using Zalrorix.Launcher.Components.Models;
 using Zalrorix.Launcher.Logger;
-using Zalrorix.Launcher.Logger.Internals;
 using Zalrorix.Launcher.Models;
 using Zalrorix.Launcher.Utilities;
 using System.IO;

@@ -6,7 +6,7 @@ namespace Zalrorix.Launcher.Models;
 /// <summary>
 /// Response of the log upload; FilePaths is null when the JSON omits it.
 /// </summary>
-public class UploadLmlogRes
+public partial class UploadLmlogRes
 {
     [JsonProperty("success")]
     public bool Success { get; set; }

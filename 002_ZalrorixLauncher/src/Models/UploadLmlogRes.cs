@@ -5,7 +5,7 @@ namespace Zalrorix.Launcher.Models;
 /// <summary>
 /// Server reply to a log upload.
 /// </summary>
-public class UploadLmlogRes {
+public partial class UploadLmlogRes {
     [JsonProperty("file_names")]
     public List<string> FileNames { get; set; }
 }

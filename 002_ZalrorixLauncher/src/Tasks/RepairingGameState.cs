@@ -62,11 +62,11 @@ public class RepairingGameState(TaskState state) : BaseState<RepairingGameState>
         this.Token = Source.Token;
         // The state may have been left before the task got to run; doing nothing here keeps it
         // from reporting over another state.
-        if (Program.AppRuntime!.TaskMachine.CurrentState != TaskState.RepairingGame)
+        if (AppRuntime.TaskMachine.CurrentState != TaskState.RepairingGame)
         {
             return;
         }
-        var installedInfo = Program.AppRuntime.Preference.InstalledAppInfo;
+        var installedInfo = AppRuntime.Preference.InstalledAppInfo;
         await JsUtilities.ReportGame(new GameStatusEventArg
         {
             Status = "verifying",
@@ -98,7 +98,7 @@ public class RepairingGameState(TaskState state) : BaseState<RepairingGameState>
                     // Cancellation during a file check surfaces here as
                     // OperationCanceledException, which OnStop swallows.
                     Token.ThrowIfCancellationRequested();
-                    if (Program.AppRuntime.TaskMachine.CurrentState != TaskState.RepairingGame)
+                    if (AppRuntime.TaskMachine.CurrentState != TaskState.RepairingGame)
                     {
                         return;
                     }
@@ -117,7 +117,7 @@ public class RepairingGameState(TaskState state) : BaseState<RepairingGameState>
                 }
             }
             Token.ThrowIfCancellationRequested();
-            if (Program.AppRuntime.TaskMachine.CurrentState != TaskState.RepairingGame)
+            if (AppRuntime.TaskMachine.CurrentState != TaskState.RepairingGame)
             {
                 return;
             }

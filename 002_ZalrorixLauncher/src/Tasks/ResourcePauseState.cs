@@ -15,7 +15,7 @@ public class ResourcePauseState(TaskState state) : BaseState<ResourcePauseState>
     {
         // On startup with no cached resource list there is nothing to show as paused, so it falls
         // back to Default.
-        if (Program.AppRuntime!.Preference.StatusCache.LatestResourceList is null)
+        if (AppRuntime.Preference.StatusCache.LatestResourceList is null)
         {
             await SwitchTo(TaskState.Default);
         }
@@ -26,13 +26,13 @@ public class ResourcePauseState(TaskState state) : BaseState<ResourcePauseState>
     }
     private async Task Report()
     {
-        var installedResVer = Program.AppRuntime!.Preference.InstalledResourceVersion;
+        var installedResVer = AppRuntime.Preference.InstalledResourceVersion;
         await JsUtilities.ReportResource(new ResourceStatusEventArg
         {
             Status = "pause",
             Speed = 0,
-            TotalSize = Program.AppRuntime.Preference.StatusCache.LatestResourceList!.TotalSize,
-            CurrentSize = Program.AppRuntime.Preference.StatusCache.LatestResourceList.DownloadedSize,
+            TotalSize = AppRuntime.Preference.StatusCache.LatestResourceList!.TotalSize,
+            CurrentSize = AppRuntime.Preference.StatusCache.LatestResourceList.DownloadedSize,
             CurrentClientStatic = installedResVer.ClientStaticVersion,
             CurrentAssets = installedResVer.AssetsVersion,
             CurrentDll = installedResVer.DllVersion,
@@ -41,9 +41,9 @@ public class ResourcePauseState(TaskState state) : BaseState<ResourcePauseState>
     }
     public override async Task OnStart(object? argument)
     {
-        if (Program.AppRuntime!.ResourceDownloader is not null)
+        if (AppRuntime.ResourceDownloader is not null)
         {
-            await Program.AppRuntime.ResourceDownloader.Pause();
+            await AppRuntime.ResourceDownloader.Pause();
         }
         // Short wait after pausing before the sizes from the cached list are reported.
         await Task.Delay(100);

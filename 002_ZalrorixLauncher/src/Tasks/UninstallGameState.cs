@@ -58,7 +58,7 @@ public class UninstallGameState(TaskState state) : BaseState<UninstallGameState>
 
         try
         {
-            await DeleteDirectoryAsync(Program.AppRuntime!.Preference.LauncherSettings.GamePath);
+            await DeleteDirectoryAsync(AppRuntime.Preference.LauncherSettings.GamePath);
         }
         catch (Exception ex)
         {
@@ -111,7 +111,7 @@ public class UninstallGameState(TaskState state) : BaseState<UninstallGameState>
 
     private async Task RunUninstallAsync(CancellationToken cancellationToken)
     {
-        if (Program.AppRuntime!.TaskMachine.CurrentState != TaskState.UninstallingGame)
+        if (AppRuntime.TaskMachine.CurrentState != TaskState.UninstallingGame)
         {
             return;
         }
@@ -127,7 +127,7 @@ public class UninstallGameState(TaskState state) : BaseState<UninstallGameState>
         // Lets OnStart return to the caller before the long cleanup begins.
         await Task.Yield();
         cancellationToken.ThrowIfCancellationRequested();
-        if (Program.AppRuntime.TaskMachine.CurrentState != TaskState.UninstallingGame)
+        if (AppRuntime.TaskMachine.CurrentState != TaskState.UninstallingGame)
         {
             return;
         }
@@ -163,7 +163,7 @@ public class UninstallGameState(TaskState state) : BaseState<UninstallGameState>
 
         try
         {
-            await DeleteDirectoryAsync(Program.AppRuntime!.Preference.LauncherSettings.GamePath, cancellationToken);
+            await DeleteDirectoryAsync(AppRuntime.Preference.LauncherSettings.GamePath, cancellationToken);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {

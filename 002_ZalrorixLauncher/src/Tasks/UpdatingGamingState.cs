@@ -26,12 +26,12 @@ public class UpdatingGamingState(TaskState state) : BaseState<UpdatingGamingStat
 
     public override async Task OnStart(object? argument)
     {
-        await Download(Program.AppRuntime!.Preference.StatusCache.LatestGameDownloadUrl);
+        await Download(AppRuntime.Preference.StatusCache.LatestGameDownloadUrl);
     }
 
     private async Task Download(string? url)
     {
-        var installedInfo = Program.AppRuntime!.Preference.InstalledAppInfo;
+        var installedInfo = AppRuntime.Preference.InstalledAppInfo;
 
         var downloader = new ZalrorixDownloader
         {
@@ -39,7 +39,7 @@ public class UpdatingGamingState(TaskState state) : BaseState<UpdatingGamingStat
         };
 
         // Published so the pause and uninstall states can stop this download.
-        Program.AppRuntime!.GameDownloader = downloader;
+        AppRuntime.GameDownloader = downloader;
 
         // The cached size is passed in so a resumed download knows the total before the server
         // reports it.
@@ -47,7 +47,7 @@ public class UpdatingGamingState(TaskState state) : BaseState<UpdatingGamingStat
         {
             // Progress arriving after the state changed is dropped so it does not overwrite the
             // paused or other status.
-            if (Program.AppRuntime!.TaskMachine.CurrentState != TaskState.UpdatingGame)
+            if (AppRuntime.TaskMachine.CurrentState != TaskState.UpdatingGame)
             {
                 return;
             }
@@ -62,12 +62,12 @@ public class UpdatingGamingState(TaskState state) : BaseState<UpdatingGamingStat
                 GameEnv = installedInfo.AppEnv,
                 GameBuildId = installedInfo.BuildId
             };
-            if (Program.AppRuntime!.Preference.StatusCache.LatestPackageSize != args.TotalLength)
+            if (AppRuntime.Preference.StatusCache.LatestPackageSize != args.TotalLength)
             {
-                Program.AppRuntime!.Preference.StatusCache.LatestPackageSize = args.TotalLength;
+                AppRuntime.Preference.StatusCache.LatestPackageSize = args.TotalLength;
             }
             await JsUtilities.ReportGame(e);
-        }, Program.AppRuntime!.Preference.StatusCache.LatestPackageSize);
+        }, AppRuntime.Preference.StatusCache.LatestPackageSize);
 
         Exception? downloadException = null;
         try
@@ -81,19 +81,19 @@ public class UpdatingGamingState(TaskState state) : BaseState<UpdatingGamingStat
         {
             // Removes the global reference only if it still holds this downloader, not a newer
             // one.
-            if (ReferenceEquals(Program.AppRuntime?.GameDownloader, downloader))
+            if (ReferenceEquals(AppRuntime.GameDownloader, downloader))
             {
-                Program.AppRuntime!.GameDownloader = null;
+                AppRuntime.GameDownloader = null;
             }
         }
 
-        if (Program.AppRuntime?.TaskMachine.CurrentState != TaskState.UpdatingGame)
+        if (AppRuntime.TaskMachine.CurrentState != TaskState.UpdatingGame)
         {
             return;
         }
         if (downloader.TotalSize > 0)
         {
-            Program.AppRuntime!.Preference.StatusCache.LatestPackageSize = downloader.TotalSize;
+            AppRuntime.Preference.StatusCache.LatestPackageSize = downloader.TotalSize;
         }
 
         // A download counts as complete only when it was neither paused nor failed.
@@ -102,9 +102,9 @@ public class UpdatingGamingState(TaskState state) : BaseState<UpdatingGamingStat
             await JsUtilities.ReportGame(new GameStatusEventArg()
             {
                 Status = "download_complete",
-                CurrentSize = Program.AppRuntime!.Preference.StatusCache.LatestPackageSize,
+                CurrentSize = AppRuntime.Preference.StatusCache.LatestPackageSize,
                 Speed = 0,
-                TotalSize = Program.AppRuntime!.Preference.StatusCache.LatestPackageSize,
+                TotalSize = AppRuntime.Preference.StatusCache.LatestPackageSize,
                 GameVersion = installedInfo.AppClientVersion,
                 GameEnv = installedInfo.AppEnv,
                 GameBuildId = installedInfo.BuildId
@@ -121,7 +121,7 @@ public class UpdatingGamingState(TaskState state) : BaseState<UpdatingGamingStat
                     ? "磁盘空间不足"
                     : "游戏下载异常，请检查网络后重试");
             }
-            if (Program.AppRuntime?.TaskMachine.CurrentState != TaskState.UpdatingGame)
+            if (AppRuntime.TaskMachine.CurrentState != TaskState.UpdatingGame)
             {
                 return;
             }
@@ -136,12 +136,12 @@ public class UpdatingGamingState(TaskState state) : BaseState<UpdatingGamingStat
                 Status = "pause",
                 CurrentSize = currentSize,
                 Speed = 0,
-                TotalSize = Program.AppRuntime!.Preference.StatusCache.LatestPackageSize,
+                TotalSize = AppRuntime.Preference.StatusCache.LatestPackageSize,
                 GameVersion = installedInfo.AppClientVersion,
                 GameEnv = installedInfo.AppEnv,
                 GameBuildId = installedInfo.BuildId
             });
-            if (Program.AppRuntime?.TaskMachine.CurrentState == TaskState.UpdatingGame)
+            if (AppRuntime.TaskMachine.CurrentState == TaskState.UpdatingGame)
             {
                 await SwitchTo(TaskState.GameDownloadPaused);
             }

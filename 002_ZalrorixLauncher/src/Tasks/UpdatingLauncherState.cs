@@ -26,17 +26,17 @@ public class UpdatingLauncherState(TaskState state) : BaseState<UpdatingLauncher
         // Each run takes a number; a later run or OnStop increments it so a stale run stops
         // reporting or switching state.
         var attempt = Interlocked.Increment(ref updateAttempt);
-        var updateUrl = Program.AppRuntime?.Preference.StatusCache.LatestLauncherDownloadUrl;
+        var updateUrl = AppRuntime.Preference.StatusCache.LatestLauncherDownloadUrl;
         if (string.IsNullOrWhiteSpace(updateUrl))
         {
             Logger.LogError("Launcher update url is empty.");
-            if (Program.AppRuntime?.TaskMachine.CurrentState == TaskState.UpdatingLauncher)
+            if (AppRuntime.TaskMachine.CurrentState == TaskState.UpdatingLauncher)
             {
                 await SwitchTo(TaskState.Default);
             }
             // Reports only if no newer run started and the machine did reach Default.
             if (attempt == Volatile.Read(ref updateAttempt)
-                && Program.AppRuntime?.TaskMachine.CurrentState == TaskState.Default)
+                && AppRuntime.TaskMachine.CurrentState == TaskState.Default)
             {
                 await ReportRetryStatusAsync();
                 await JsUtilities.ReportError("启动更新器失败，请稍后重试");
@@ -47,7 +47,7 @@ public class UpdatingLauncherState(TaskState state) : BaseState<UpdatingLauncher
         var launchResult = await SelfUpdateService.LaunchAsync(updateUrl)
             ?? SelfUpdateLaunchResult.Failed("Updater returned no launch result.");
         if (attempt != Volatile.Read(ref updateAttempt)
-            || Program.AppRuntime?.TaskMachine.CurrentState != TaskState.UpdatingLauncher)
+            || AppRuntime.TaskMachine.CurrentState != TaskState.UpdatingLauncher)
         {
             return;
         }
@@ -61,7 +61,7 @@ public class UpdatingLauncherState(TaskState state) : BaseState<UpdatingLauncher
 
         await SwitchTo(TaskState.Default);
         if (attempt != Volatile.Read(ref updateAttempt)
-            || Program.AppRuntime?.TaskMachine.CurrentState != TaskState.Default)
+            || AppRuntime.TaskMachine.CurrentState != TaskState.Default)
         {
             return;
         }
@@ -86,7 +86,7 @@ public class UpdatingLauncherState(TaskState state) : BaseState<UpdatingLauncher
         await JsUtilities.ReportLauncher(new LauncherStatusEventArg
         {
             Status = "wait_update",
-            LauncherVersion = Program.AppRuntime!.Preference.StatusCache.DownloadingLauncherVersion
+            LauncherVersion = AppRuntime.Preference.StatusCache.DownloadingLauncherVersion
         });
     }
 }

@@ -31,18 +31,18 @@ public class UpdatingPauseState(TaskState state) : BaseState(state)
             Status = "pause",
             CurrentSize = currentSize,
             Speed = 0,
-            TotalSize = Program.AppRuntime!.Preference.StatusCache.LatestPackageSize,
+            TotalSize = AppRuntime.Preference.StatusCache.LatestPackageSize,
             GameVersion = ""
         });
     }
 
     public override async Task OnStart(object? argument)
     {
-        if (Program.AppRuntime!.GameDownloader is not null)
+        if (AppRuntime.GameDownloader is not null)
         {
             // Stopping ends the downloader's Start call in the updating state, which then reports
             // the pause as well.
-            await Program.AppRuntime.GameDownloader.Stop();
+            await AppRuntime.GameDownloader.Stop();
         }
         // Short wait after stopping before the partial file's size is read.
         await Task.Delay(100);

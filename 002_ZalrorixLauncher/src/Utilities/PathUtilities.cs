@@ -209,7 +209,7 @@ public static class PathUtilities
         }
     }
 
-    public static long GetFreeDiskSpace(string path)
+    public static long GetFreeDiskSpace(this string path)
     {
         // Both sides use forward slashes and upper case, so "c:\\Games" matches root "C:\\". The
         // first drive whose root is a prefix wins. Zero is returned when no drive matches.

@@ -14,8 +14,8 @@ public class LocateGamePathProcessor : ProtocolProcessor<GameInitProcessor>
     {
         rules = new Dictionary<LauncherEnv, List<string>>
         {
-            { LauncherEnv.DevTest, new List<string> { "dev", "gm" } },
-            { LauncherEnv.WeekTest, new List<string> { "week", "beta" } },
+            { LauncherEnv.DEV, new List<string> { "dev", "gm" } },
+            { LauncherEnv.Beta, new List<string> { "week", "beta" } },
             { LauncherEnv.Prod, new List<string> { "pre", "prod" } },
         };
     }
@@ -52,7 +52,7 @@ public class LocateGamePathProcessor : ProtocolProcessor<GameInitProcessor>
                     return base.OnExecute(data);
                 }
 
-                var launcherEnv = AppRuntime.Preference.InstalledAppInfo.LauncherEnv;
+                var launcherEnv = LauncherEnv.Prod;
                 if (rules.TryGetValue(launcherEnv, out var env))
                 {
                     if (!env.Contains(appInfo.AppEnv.ToLower()))

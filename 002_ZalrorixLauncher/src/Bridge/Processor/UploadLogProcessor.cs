@@ -27,7 +27,7 @@ public class UploadLogProcessor(string name) : ProtocolProcessor<UploadLogProces
             var uploadResult = await GMApi.UploadLmlog(
                 deviceId: ENV.DeviceId,
                 filePaths: fileInfos,
-                memorySnapshots: snapshots
+                inMemoryFiles: snapshots
             );
 
             // A null result means the server answered without a parsable body.

@@ -126,7 +126,7 @@ public class LauncherTaskMachine
     public async Task RecoverState()
     {
         var recoveredState = (TaskState?)AppRuntime.Preference?.StatusCache.LatestState ?? TaskState.Default;
-        // Background states are never resumed at start; the foreground state becomes GameRunning
+        // Background states are never resumed at start; the foreground state becomes Playing
         // if a game process is alive, else Default.
         CurrentState = BackgroundStates.Contains(recoveredState)
             ? GetForegroundRecoveryState()
@@ -163,7 +163,7 @@ public class LauncherTaskMachine
             // Processes are disposed in the finally block; any query failure falls back to
             // Default.
             return gameProcesses.Any(process => !process.HasExited)
-                ? TaskState.GameRunning
+                ? TaskState.Playing
                 : TaskState.Default;
         }
         catch (Exception e)
