@@ -1,6 +1,9 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using Zalrorix.Launcher.Components;
+using Zalrorix.Launcher.Models;
 using Zalrorix.Launcher.Tasks.Core;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -16,8 +19,8 @@ public abstract class LauncherTestEnvironment : IDisposable
     protected LauncherTestEnvironment()
     {
         Root = Path.Combine(Path.GetTempPath(), "launcher-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Root);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config", "Roaming"));
+        // ApplicationData follows XDG_CONFIG_HOME here, and only once the folder exists.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "Roaming")).FullName);
         AppRuntime.Cache = new LocalCache();
         AppRuntime.Preference = new LocalPreference();
         AppRuntime.Preference.LoadLauncherSettings();
@@ -28,8 +31,41 @@ public abstract class LauncherTestEnvironment : IDisposable
 
     protected string Root { get; }
 
+    protected TestServer Server { get; } = new();
+
+    /// <summary>
+    /// Serves the content and describes it as a resource zip; the hash is the MD5 of its tail, as
+    /// the pre-downloader checks it.
+    /// </summary>
+    protected ZalrorixResourceZipInfo Serve(string path, byte[] content)
+    {
+        Server.Files[path] = content;
+        return new ZalrorixResourceZipInfo
+        {
+            Url = Server.Prefix + path.TrimStart('/'),
+            Size = content.Length,
+            Hash = Convert.ToHexString(MD5.HashData(content[^Math.Min(2048, content.Length)..])).ToLowerInvariant()
+        };
+    }
+
+    protected static byte[] CreateZip(params string[] entries)
+    {
+        using var stream = new MemoryStream();
+        using (var archive = new ZipArchive(stream, ZipArchiveMode.Create, true))
+        {
+            foreach (var entry in entries)
+            {
+                using var writer = new StreamWriter(archive.CreateEntry(entry).Open());
+                writer.Write("content of " + entry);
+            }
+        }
+
+        return stream.ToArray();
+    }
+
     public void Dispose()
     {
+        Server.Dispose();
         Directory.Delete(Root, true);
     }
 }
@@ -60,7 +96,7 @@ public sealed class TestServer : IDisposable
 
     public bool IgnoreRange { get; set; }
 
-    public List<string?> Ranges { get; } = [];
+    public List<(string Path, string? Range)> Requests { get; } = [];
 
     public Func<HttpListenerRequest, byte[]>? Handler { get; set; }
 
@@ -111,9 +147,9 @@ public sealed class TestServer : IDisposable
         }
 
         var range = context.Request.Headers["Range"];
-        lock (Ranges)
+        lock (Requests)
         {
-            Ranges.Add(range);
+            Requests.Add((context.Request.Url!.AbsolutePath, range));
         }
 
         if (!Files.TryGetValue(context.Request.Url!.AbsolutePath, out var body))
