@@ -41,7 +41,8 @@ public static class Program
         AppRuntime.TaskMachine = new LauncherTaskMachine();
         AppRuntime.TaskMachine.Register();
 
-        var application = new Application();
+        // The front-layer window closes with the main one.
+        var application = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
         AppRuntime.UiContext = new DispatcherSynchronizationContext(application.Dispatcher);
         AppRuntime.MainWindow = new MainWindow();
         singleInstance.StartListening(_ => AppRuntime.DispatcherInvoke(AppRuntime.MainWindow.RecoverFromTray));
