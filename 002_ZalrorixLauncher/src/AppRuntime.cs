@@ -75,7 +75,8 @@ public static class AppRuntime
             await TaskMachine.RecoverState();
         }
 
-        if (TaskMachine.CurrentState == TaskState.Default)
+        // The updating and repairing states report their own progress.
+        if (TaskMachine.CurrentState is not (TaskState.UpdatingGame or TaskState.RepairingGame))
         {
             await GameStatusReporter.ReportCurrentAsync();
         }

@@ -1,4 +1,6 @@
 using Zalrorix.Launcher.Components;
+using Zalrorix.Launcher.Models;
+using Zalrorix.Launcher.Tasks;
 using Zalrorix.Launcher.Utilities;
 
 namespace Zalrorix.Launcher.Tests;
@@ -60,15 +62,17 @@ public class GameDownloadTests : LauncherTestEnvironment
     }
 
     [Fact]
-    public async Task StopLeavesTheDownloadPaused()
+    public async Task LeavingTheUpdatingStateStopsItsDownload()
     {
         Server.Files["/game.zip"] = new byte[3 * 1024 * 1024];
         AppRuntime.Preference.LauncherSettings.SpeedLimit = 1;
+        AppRuntime.GameDownloader = downloader;
 
         var running = downloader.Start(e => error = e);
         await Task.Delay(300);
-        await downloader.Stop();
-        await running;
+        // What the machine calls when game_init restarts the download or another state follows.
+        await new UpdatingGamingState(TaskState.UpdatingGame).OnStop();
+        Assert.True(running.IsCompleted);
 
         Assert.True(downloader.IsPaused);
         Assert.IsAssignableFrom<OperationCanceledException>(error);

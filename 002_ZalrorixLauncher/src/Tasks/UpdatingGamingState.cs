@@ -29,6 +29,18 @@ public class UpdatingGamingState(TaskState state) : BaseState<UpdatingGamingStat
         await Download(AppRuntime.Preference.StatusCache.LatestGameDownloadUrl);
     }
 
+    /// <summary>
+    /// Stops the running download, so a restart or a switch from outside ends it before the next
+    /// state starts.
+    /// </summary>
+    public override async Task OnStop()
+    {
+        if (AppRuntime.GameDownloader is { } downloader)
+        {
+            await downloader.Stop();
+        }
+    }
+
     private async Task Download(string? url)
     {
         var installedInfo = AppRuntime.Preference.InstalledAppInfo;

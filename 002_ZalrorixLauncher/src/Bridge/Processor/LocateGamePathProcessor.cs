@@ -45,9 +45,10 @@ public class LocateGamePathProcessor : ProtocolProcessor<GameInitProcessor>
                 var appInfo = new ZalrorixAppInfo();
                 appInfo.Read(appInfoPath);
 
-                if (appInfo.Channel != AppRuntime.Preference.InstalledAppInfo.Channel)
+                var launcherChannel = "renriza_gf";
+                if (appInfo.Channel != launcherChannel)
                 {
-                    Logger.LogError($"Game channel \"{appInfo.Channel}\" does not match launcher channel \"{AppRuntime.Preference.InstalledAppInfo.Channel}\"");
+                    Logger.LogError($"Game channel \"{appInfo.Channel}\" does not match launcher channel \"{launcherChannel}\"");
                     await JsUtilities.ReportError("所选游戏与当前启动器不属于同一渠道，请下载对应渠道的启动器后再进行关联");
                     return base.OnExecute(data);
                 }
