@@ -12,10 +12,6 @@ public class InsufficientDiskSpaceException(long requiredSpace, long availableSp
 
     public long RequiredSpace { get; } = requiredSpace;
 
-    public long AvailableSpace { get; } = availableSpace;
-
-    public string Path { get; } = path;
-
     public static bool IsDiskSpaceError(Exception? exception)
     {
         return exception switch

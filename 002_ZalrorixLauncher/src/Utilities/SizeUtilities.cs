@@ -5,7 +5,7 @@ public static class SizeUtilities
     private static readonly string[] Units = ["B", "KB", "MB", "GB", "TB"];
 
     /// <summary>
-    /// 1536 gives "1.50 KB".
+    /// 1536 gives "1.5 KB".
     /// </summary>
     public static string ConvertSizeToString(long size)
     {
