@@ -69,10 +69,10 @@ public class GameDownloadTests : LauncherTestEnvironment
         AppRuntime.GameDownloader = downloader;
 
         var running = downloader.Start(e => error = e);
-        await Task.Delay(300);
+        SpinWait.SpinUntil(() => File.Exists(PathUtilities.DownloadPath), 5000);
         // What the machine calls when game_init restarts the download or another state follows.
         await new UpdatingGamingState(TaskState.UpdatingGame).OnStop();
-        Assert.True(running.IsCompleted);
+        await running;
 
         Assert.True(downloader.IsPaused);
         Assert.IsAssignableFrom<OperationCanceledException>(error);

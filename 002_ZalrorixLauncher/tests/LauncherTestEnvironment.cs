@@ -26,6 +26,7 @@ public abstract class LauncherTestEnvironment : IDisposable
         AppRuntime.Preference.LoadLauncherSettings();
         AppRuntime.Preference.LauncherSettings.GamePath = Path.Combine(Root, "Game");
         AppRuntime.TaskMachine = new LauncherTaskMachine();
+        AppRuntime.GameDownloader = null;
         AppRuntime.PreDownloadResourceDownloader = null;
     }
 

@@ -5,7 +5,8 @@ namespace Zalrorix.Launcher.Tests;
 
 public class TaskMachineTests : LauncherTestEnvironment
 {
-    private readonly LauncherTaskMachine machine = AppRuntime.TaskMachine;
+    // Read when used: field initializers run before the base constructor makes the machine.
+    private static LauncherTaskMachine machine => AppRuntime.TaskMachine;
 
     [Fact]
     public async Task StaleOperationsTransitionIsIgnored()
