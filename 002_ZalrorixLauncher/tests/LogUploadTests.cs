@@ -55,6 +55,28 @@ public class LogUploadTests : LauncherTestEnvironment
         }
     }
 
+    [Fact]
+    public void OldLogsThatCannotBeDeletedAreLoggedInTheNewLog()
+    {
+        // Old "logs" that are folders with a file inside cannot be deleted.
+        for (var i = 0; i < 11; i++)
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(PathUtilities.LauncherLogDirectoryPath, $"old{i}.lmlog"));
+            File.WriteAllText(Path.Combine(folder.FullName, "inside"), "x");
+        }
+
+        var loggerManager = new LoggerManager();
+        loggerManager.Start();
+        try
+        {
+            Assert.Contains("Failed to delete log file", Assert.Single(ReadRecords(loggerManager.ReadCurrentSnapshot().content)));
+        }
+        finally
+        {
+            loggerManager.Stop();
+        }
+    }
+
     private static List<string> ReadRecords(byte[] content)
     {
         var records = new List<string>();

@@ -66,6 +66,27 @@ public class ResourceUpdateTests : LauncherTestEnvironment
     }
 
     [Fact]
+    public async Task AnEarlierFailedExtractionIsNotHiddenByALaterOne()
+    {
+        AppRuntime.Preference.LauncherSettings.ExtractWhileDownloading = true;
+        var first = Serve("/a1.zip", CreateZip("ui/a.txt"));
+        AppRuntime.Preference.StatusCache.LatestResourceList = new ZalrorixResourceCache(
+            new ZalrorixResourceList { AssetsZip = [first, Serve("/a2.zip", CreateZip("ui/b.txt"))] });
+        // A folder where the first zip's marker belongs makes writing that marker fail.
+        Directory.CreateDirectory(Path.Combine(
+            ResourceZipUtilities.GetMarkerDirectory(ZalrorixResourceType.Assets), first.GetMarkerName()));
+
+        var downloader = new ZalrorixResourceDownloader();
+        downloader.Load(_ => { }, _ => { });
+        Exception? error = null;
+        await downloader.Download(e => error = e);
+        await downloader.Unzip(e => error = e);
+
+        Assert.True(downloader.DownloadError);
+        Assert.NotNull(error);
+    }
+
+    [Fact]
     public async Task UnzipperRefusesAnEntryOutsideTheDestination()
     {
         var zipPath = Path.Combine(Root, "evil.zip");

@@ -41,12 +41,24 @@ public class SettingsAndCacheTests : LauncherTestEnvironment
     public void AppInfoFileIsRead()
     {
         var path = Path.Combine(Root, "app_info");
-        File.WriteAllText(path, Convert.ToBase64String(AesEncryption.Encrypt("region=cn, env=prod,\nchannel=renriza_gf,client_version=1.4.2,build_id=88,other=x")));
+        File.WriteAllText(path, Convert.ToBase64String(AesEncryption.Encrypt("region=cn, env=prod,\nchannel=renriza_gf,client_version=1.4.2,build_id=88,other=x,config_url=https://gm.example/config?region=cn")));
 
         var appInfo = new ZalrorixAppInfo();
         appInfo.Read(path);
 
-        Assert.Equal(("cn", "prod", "renriza_gf", "1.4.2", "88"),
-            (appInfo.AppRegion, appInfo.AppEnv, appInfo.Channel, appInfo.AppClientVersion, appInfo.BuildId));
+        Assert.Equal(("cn", "prod", "renriza_gf", "1.4.2", "88", "https://gm.example/config?region=cn"),
+            (appInfo.AppRegion, appInfo.AppEnv, appInfo.Channel, appInfo.AppClientVersion, appInfo.BuildId, appInfo.GmUrl));
+    }
+
+    [Fact]
+    public void WrittenAppInfoIsReadBack()
+    {
+        var path = Path.Combine(Root, "app_info");
+        new ZalrorixAppInfo { AppEnv = "prod", Channel = "renriza_gf" }.Write(path);
+
+        var appInfo = new ZalrorixAppInfo();
+        appInfo.Read(path);
+
+        Assert.Equal(("prod", "renriza_gf", "0"), (appInfo.AppEnv, appInfo.Channel, appInfo.BuildId));
     }
 }

@@ -16,7 +16,7 @@ public static class GMApi
     /// </summary>
     public static async Task<UploadLmlogRes> UploadLmlog(string deviceId, IEnumerable<string> filePaths , IEnumerable<(string fileName,byte[] data)> inMemoryFiles = null)
     {
-        var client = new RestClient(BaseUrl);
+        using var client = new RestClient(BaseUrl);
         
         var request = new RestRequest("/upload/lmlog", Method.Post);
         request.AddParameter("device_id", deviceId);

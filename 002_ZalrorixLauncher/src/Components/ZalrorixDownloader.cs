@@ -192,7 +192,7 @@ namespace Zalrorix.Launcher.Components
 
                     // SpeedLimit is in MiB/s, so a setting of 2 allows about 2,097,152 bytes per
                     // second. Above that, the loop waits 1 ms and re-measures before reading.
-                    if (SpeedLimit > 0 && speed >= SpeedLimit * 1024 * 1024)
+                    if (SpeedLimit > 0 && speed >= SpeedLimit * 1024L * 1024)
                     {
                         await Task.Delay(1, Token);
                         continue;

@@ -401,10 +401,12 @@ public class ZalrorixResourceDownloader
         lock (ResourceStateLock)
         {
             PendingExtractions++;
-            ExtractChain = ExtractChain.ContinueWith(async _ =>
+            ExtractChain = ExtractChain.ContinueWith(async previous =>
             {
                 try
                 {
+                    // An earlier extraction's failure is passed on, so the chain ends faulted.
+                    await previous;
                     if (DownloadError)
                         return;
 

@@ -21,6 +21,7 @@ public class LoggerManager
     {
         #region Delete log file
 
+        string? deleteError = null;
         try
         {
             Logger = CreateLogger<LoggerManager>();
@@ -38,9 +39,8 @@ public class LoggerManager
         }
         catch (Exception e)
         {
-            // Logger is set as the first step of the try, so a failure while listing or deleting
-            // can still be logged.
-            Logger.LogError("Failed to delete log file: " + e.Message);
+            // Logged once the log file is open.
+            deleteError = "Failed to delete log file: " + e.Message;
         }
 
         #endregion
@@ -54,6 +54,10 @@ public class LoggerManager
             FileMode.OpenOrCreate,
             FileAccess.Write,
             FileShare.ReadWrite);
+        if (deleteError != null)
+        {
+            Logger.LogError(deleteError);
+        }
         #endregion
     }
     public void Stop()
@@ -69,17 +73,17 @@ public class LoggerManager
             // Flushing under the log lock ensures the snapshot does not catch a record half
             // written.
             Stream.Flush();
-        }
 
-        using var snapshotStream = new FileStream(
-            CurrentLogFilePath,
-            FileMode.Open,
-            FileAccess.Read,
-            FileShare.ReadWrite);
-        var bytes = new byte[snapshotStream.Length];
-        // A single Read may return fewer bytes than asked; the remainder of the array stays zero.
-        snapshotStream.Read(bytes, 0, bytes.Length);
-        return (Path.GetFileName(CurrentLogFilePath), bytes);
+            using var snapshotStream = new FileStream(
+                CurrentLogFilePath,
+                FileMode.Open,
+                FileAccess.Read,
+                FileShare.ReadWrite);
+            var bytes = new byte[snapshotStream.Length];
+            // A single Read may return fewer bytes than asked; the remainder of the array stays zero.
+            snapshotStream.Read(bytes, 0, bytes.Length);
+            return (Path.GetFileName(CurrentLogFilePath), bytes);
+        }
     }
 
     private void SwitchConsoleFgColor(ConsoleColor color)
@@ -135,7 +139,7 @@ public class LoggerManager
             Console.Write($"{DateTime.Now:G} | ");
             SwitchConsoleFgColor(logLevel switch
             {
-                LogLevel.Debug => _defaultBgColor,
+                LogLevel.Debug => _defaultFgColor,
                 LogLevel.Info => ConsoleColor.Green,
                 LogLevel.Warn => ConsoleColor.Yellow,
                 LogLevel.Error => ConsoleColor.Red,

@@ -42,7 +42,7 @@ public class ZalrorixAppInfo {
     }
 
     /// <summary>
-    /// Overwrites the file at path with the encrypted info.
+    /// Overwrites the file at path with the encrypted info as Base64 text, the form Read expects.
     /// </summary>
     public void Write(string path) {
         List<string> list = [];
@@ -59,13 +59,13 @@ public class ZalrorixAppInfo {
         foreach ((string key, string content) in configs) {
             // Blank values are skipped, so on Read those fields keep their defaults.
             if (!string.IsNullOrWhiteSpace(content)) {
-                // Values must not contain ',' or '=', since Read splits on both.
+                // Values must not contain ',', since Read splits entries on it.
                 list.Add(key + "=" + content);
             }
         }
         
         byte[] bytes = AesEncryption.Encrypt(string.Join(',', list));
-        File.WriteAllBytes(path, bytes);
+        File.WriteAllText(path, Convert.ToBase64String(bytes));
     }
 
     public void Read(string path) {
@@ -77,7 +77,7 @@ public class ZalrorixAppInfo {
         string[] infoContent = AesEncryption.Decrypt(Convert.FromBase64String(File.ReadAllText(path))).Split(',');
         foreach (string s in infoContent) {
             // An entry without '=' makes valuePair[1] throw.
-            string[] valuePair = s.Split("=");
+            string[] valuePair = s.Split("=", 2);
             string fixedKey = FixStringContent(valuePair[0]);
             string fixedContent = FixStringContent(valuePair[1]);
             // Unknown keys are ignored.

@@ -21,6 +21,7 @@ public class RepairingGameState(TaskState state) : BaseState<RepairingGameState>
     string Url { get; set; } = string.Empty;
     CancellationTokenSource? Source { get; set; }
     CancellationToken Token { get; set; }
+    bool RepairFailed { get; set; }
     /// <summary>
     /// A repair is never resumed after a launcher restart; the machine falls back to the default
     /// state.
@@ -60,6 +61,7 @@ public class RepairingGameState(TaskState state) : BaseState<RepairingGameState>
         // 修复游戏文件
         this.Source = new CancellationTokenSource();
         this.Token = Source.Token;
+        RepairFailed = false;
         // The state may have been left before the task got to run; doing nothing here keeps it
         // from reporting over another state.
         if (AppRuntime.TaskMachine.CurrentState != TaskState.RepairingGame)
@@ -85,8 +87,6 @@ public class RepairingGameState(TaskState state) : BaseState<RepairingGameState>
             Table = await LoadFileTable(url);
             if (Table is not null)
             {
-                // A table that failed to load is treated as empty: the loop is skipped and "ready"
-                // is still reported.
                 for (var i = 0; i < Table.Count; i++)
                 {
                     if (Source.IsCancellationRequested)
@@ -120,6 +120,11 @@ public class RepairingGameState(TaskState state) : BaseState<RepairingGameState>
             if (AppRuntime.TaskMachine.CurrentState != TaskState.RepairingGame)
             {
                 return;
+            }
+            // A hash list or file that could not be had is shown as an error before "ready".
+            if (Table is null || RepairFailed)
+            {
+                await JsUtilities.ReportError("游戏修复失败，请检查网络后重试");
             }
             await JsUtilities.ReportGame(new GameStatusEventArg
             {
@@ -170,8 +175,8 @@ public class RepairingGameState(TaskState state) : BaseState<RepairingGameState>
         catch (Exception exception)
         {
             Logger.LogError("Error when getting file table: " + exception.Message);
-            // Any failure, including cancellation, yields null so the caller skips verification
-            // instead of failing.
+            // Any failure, including cancellation, yields null; the caller reports it unless
+            // cancelled.
             return null;
         }
     }
@@ -189,12 +194,13 @@ public class RepairingGameState(TaskState state) : BaseState<RepairingGameState>
             {
                 localFile.Directory.Create();
             }
-            // Overwrites the whole file; a download error is only logged, so the loop goes on with
-            // the next file.
+            // Overwrites the whole file; a download error is logged and recorded, so the loop goes
+            // on with the next file and the repair ends with an error.
             await File.WriteAllBytesAsync(localFile.FullName, buffer, Token);
         }
         catch (Exception exception)
         {
+            RepairFailed = true;
             Logger.LogError("Error when repair file \"" + file.Path + "\": " + exception.Message);
         }
     }

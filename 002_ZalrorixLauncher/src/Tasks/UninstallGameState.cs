@@ -343,8 +343,9 @@ public class UninstallGameState(TaskState state) : BaseState<UninstallGameState>
     }
     
     /// <summary>
-    /// With throwOnError false, a pre-download that would not pause does not stop the directory
-    /// removal, but its cached state is kept.
+    /// With throwOnError false, a pre-download that would not pause, or a folder that would not
+    /// delete, does not stop the directory removal, but its cached state is kept and the failure is
+    /// thrown at the end.
     /// </summary>
     private async Task ClearPreDownloadAsync(bool throwOnError)
     {
@@ -385,16 +386,21 @@ public class UninstallGameState(TaskState state) : BaseState<UninstallGameState>
                 {
                     throw;
                 }
+                stopError ??= ex;
             }
         }
 
-        // Pre-download caches are cleared only after a clean pause, leaving the data for a later
-        // attempt otherwise.
+        // Pre-download caches are cleared only after a clean pause and removal, leaving the data for
+        // a later attempt otherwise.
         if (stopError is null)
         {
             AppRuntime.PreDownloadResourceDownloader = null;
             AppRuntime.Preference.StatusCache.LatestPreDownloadResourceList = null;
             AppRuntime.Preference.StatusCache.InstalledPreDownloadResourceVersion = null;
+        }
+        else if (!throwOnError)
+        {
+            throw new InvalidOperationException("Pre-download was not cleared.", stopError);
         }
     }
     

@@ -19,7 +19,7 @@ public class InstallService
             string launcherPath = new FileInfo("./Zalrorix.Launcher.exe").FullName;
             string gameName = "绿梦：时空之声";
 
-            Process process = new Process()
+            using Process process = new Process()
             {
                 StartInfo = new ProcessStartInfo()
                 {
@@ -51,7 +51,7 @@ public class InstallService
         {
             string gameName = "绿梦：时空之声";
 
-            Process process = new Process()
+            using Process process = new Process()
             {
                 StartInfo = new ProcessStartInfo()
                 {
@@ -77,7 +77,7 @@ public class InstallService
     {
         try
         {
-            Process process = new Process()
+            using Process process = new Process()
             {
                 StartInfo = new ProcessStartInfo()
                 {

@@ -14,8 +14,10 @@ public class UpdateBackgroundProcessor(string name) : ProtocolProcessor<UpdateBa
     public override async Task<object?> OnExecute(UrlRequest data) {
         try {
             var url = data.Url;
-            var client = new RestClient();
+            using var client = new RestClient();
             var response = await client.ExecuteAsync(new RestRequest(url));
+            // An error status fails the request instead of caching the error page.
+            response.ThrowIfError();
             // RawBytes is null when no body came back; the cache file is then left untouched but
             // success is still reported.
             var bytes = response.RawBytes;
