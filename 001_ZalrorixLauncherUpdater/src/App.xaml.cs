@@ -11,6 +11,9 @@ namespace Zalrorix.LauncherUpdater
 {
     public partial class App : Application
     {
+        // Kept for the exception handlers, which may run off the UI thread that owns MainWindow.
+        private MainWindowViewModel mainViewModel;
+
         public App()
         {
             DispatcherUnhandledException += OnDispatcherUnhandledException;
@@ -24,6 +27,7 @@ namespace Zalrorix.LauncherUpdater
 
             UpdaterArgs args = UpdaterArgs.Parse(e.Args);
             MainWindowViewModel viewModel = new MainWindowViewModel(args);
+            mainViewModel = viewModel;
             MainWindow mainWindow = new MainWindow { DataContext = viewModel };
 
             MainWindow = mainWindow;
@@ -61,7 +65,7 @@ namespace Zalrorix.LauncherUpdater
 
         private string GetLogDirectory()
         {
-            MainWindowViewModel viewModel = MainWindow?.DataContext as MainWindowViewModel;
+            MainWindowViewModel viewModel = mainViewModel;
             return viewModel?.LogDirectory;
         }
     }
