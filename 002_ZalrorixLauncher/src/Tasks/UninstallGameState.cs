@@ -398,7 +398,7 @@ public class UninstallGameState(TaskState state) : BaseState<UninstallGameState>
             AppRuntime.Preference.StatusCache.LatestPreDownloadResourceList = null;
             AppRuntime.Preference.StatusCache.InstalledPreDownloadResourceVersion = null;
         }
-        else if (!throwOnError)
+        else
         {
             throw new InvalidOperationException("Pre-download was not cleared.", stopError);
         }
