@@ -290,12 +290,12 @@ namespace Zalrorix.Launcher.Components
             return fileSize;
         }
 
-        private void ReportProgress(long receivedLength, long totalLength, float bytesPreSecond)
+        private void ReportProgress(long receivedLength, long totalLength, float bytesPerSecond)
         {
             CurrentSize = receivedLength;
             AppRuntime.DispatcherInvoke(() =>
             {
-                DownloadEventArgs args = new DownloadEventArgs(totalLength, receivedLength, bytesPreSecond);
+                DownloadEventArgs args = new DownloadEventArgs(totalLength, receivedLength, bytesPerSecond);
                 // The stream path has no resume offset, so 0 is passed in place of the byte
                 // position.
                 ProgressChanged?.Invoke(0, args);

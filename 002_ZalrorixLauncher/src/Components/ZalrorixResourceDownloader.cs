@@ -371,7 +371,7 @@ public class ZalrorixResourceDownloader
         {
             DownloadList.CurrentDownloadSize = args.ReceivedLength;
             DownloadProgressChanged?.Invoke(new DownloadEventArgs(
-                TotalSize, ReceivedSize + args.ReceivedLength, args.BytesPreSecond));
+                TotalSize, ReceivedSize + args.ReceivedLength, args.BytesPerSecond));
         }, 0);
         SetCurrentZip(info, path);
 

@@ -187,9 +187,9 @@ public class ZalrorixResourcePreDownloader
                 Downloader.Build(tempPath, info.Url, (_, args) =>
                 {
                     CurrentSize = ClampProgress(baselineSize + args.ReceivedLength);
-                    CurrentSpeed = (int)args.BytesPreSecond;
+                    CurrentSpeed = (int)args.BytesPerSecond;
                     DownloadList.CurrentDownloadSize = args.ReceivedLength;
-                    DownloadProgressChanged?.Invoke(new DownloadEventArgs(TotalSize, CurrentSize, args.BytesPreSecond));
+                    DownloadProgressChanged?.Invoke(new DownloadEventArgs(TotalSize, CurrentSize, args.BytesPerSecond));
                 }, 0L);
 
                 if (DownloadPaused)

@@ -17,11 +17,11 @@ public class SupportControl : UserControl
         typeof(UIElement), typeof(SupportControl), new PropertyMetadata(null,
             (o, args) => { FrontChangedCallback(o, args); }));
 
-    private readonly SupportWnd _alpha;
+    private readonly SupportWnd _frontWindow;
 
     public SupportControl()
     {
-        _alpha = new SupportWnd(this);
+        _frontWindow = new SupportWnd(this);
     }
 
     private static void BackChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -64,6 +64,6 @@ public class SupportControl : UserControl
 
     private void FrontChange(UIElement value)
     {
-        _alpha.FrontContent = value;
+        _frontWindow.FrontContent = value;
     }
 }

@@ -7,13 +7,13 @@ public interface ILogger
 {
     void Log(LogLevel logLevel,string content);
     
-    void LogDebug(string obj);
+    void LogDebug(string message);
     
-    void LogInfo(string obj);
+    void LogInfo(string message);
     
-    void LogError(string obj);
+    void LogError(string message);
     
-    void LogWarning(string obj);
+    void LogWarning(string message);
 }
 
 public enum LogLevel

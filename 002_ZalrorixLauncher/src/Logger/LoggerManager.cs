@@ -153,36 +153,36 @@ public class LoggerManager
             // Each file record is a length prefix from BitConverter, so host byte order, four
             // bytes for an int, then the encrypted bytes; a reader must consume them in that
             // order.
-            var enByte = AesEncryption.Encrypt($"{DateTime.Now:G} | {type} {content} | {from}\n");
-            var lengthByte = BitConverter.GetBytes(enByte.Length);
+            var encryptedBytes = AesEncryption.Encrypt($"{DateTime.Now:G} | {type} {content} | {from}\n");
+            var lengthBytes = BitConverter.GetBytes(encryptedBytes.Length);
             // Length
-            Stream.Write(lengthByte);
+            Stream.Write(lengthBytes);
             Stream.Flush();
 
             // Real Content
-            Stream.Write(enByte);
+            Stream.Write(encryptedBytes);
             Stream.Flush();
         }
     }
 
-    public void LogDebug(string obj)
+    public void LogDebug(string message)
     {
-        Log(LogLevel.Debug, nameof(LoggerManager), obj);
+        Log(LogLevel.Debug, nameof(LoggerManager), message);
     }
 
-    public void LogInfo(string obj)
+    public void LogInfo(string message)
     {
-        Log(LogLevel.Info, nameof(LoggerManager), obj);
+        Log(LogLevel.Info, nameof(LoggerManager), message);
     }
 
-    public void LogError(string obj)
+    public void LogError(string message)
     {
-        Log(LogLevel.Error, nameof(LoggerManager), obj);
+        Log(LogLevel.Error, nameof(LoggerManager), message);
     }
 
-    public void LogWarning(string obj)
+    public void LogWarning(string message)
     {
-        Log(LogLevel.Warn, nameof(LoggerManager), obj);
+        Log(LogLevel.Warn, nameof(LoggerManager), message);
     }
 
     public ILogger CreateLogger<T>()
@@ -203,23 +203,23 @@ public class ZalrorixLogger<T>(LoggerManager loggerManager) : ILogger
         loggerManager.Log(logLevel, BoundType.Name, content);
     }
 
-    public void LogDebug(string obj)
+    public void LogDebug(string message)
     {
-        Log(LogLevel.Debug, obj);
+        Log(LogLevel.Debug, message);
     }
 
-    public void LogInfo(string obj)
+    public void LogInfo(string message)
     {
-        Log(LogLevel.Info, obj);
+        Log(LogLevel.Info, message);
     }
 
-    public void LogError(string obj)
+    public void LogError(string message)
     {
-        Log(LogLevel.Error, obj);
+        Log(LogLevel.Error, message);
     }
 
-    public void LogWarning(string obj)
+    public void LogWarning(string message)
     {
-        Log(LogLevel.Warn, obj);
+        Log(LogLevel.Warn, message);
     }
 }

@@ -9,19 +9,19 @@ internal sealed class NullLogger : ILogger
     {
     }
 
-    public void LogDebug(string obj)
+    public void LogDebug(string message)
     {
     }
 
-    public void LogInfo(string obj)
+    public void LogInfo(string message)
     {
     }
 
-    public void LogError(string obj)
+    public void LogError(string message)
     {
     }
 
-    public void LogWarning(string obj)
+    public void LogWarning(string message)
     {
     }
 }

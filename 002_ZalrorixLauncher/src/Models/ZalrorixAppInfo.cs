@@ -29,10 +29,10 @@ public class ZalrorixAppInfo {
     private const string AppInfoKeyEnv = "env";
     private const string AppInfoKeyVersion = "client_version";
     private const string AppInfoKeyConfigUrl = "config_url";
-    private const string AppInfoKeyFeedbackUrlName = "feedback_url";
+    private const string AppInfoKeyFeedbackUrl = "feedback_url";
     private const string AppInfoKeyChannel = "channel";
     private const string AppInfoKeyCps = "cps";
-    private const string AppInfoBuildId = "build_id";
+    private const string AppInfoKeyBuildId = "build_id";
 
     /// <summary>
     /// Strips spaces and line breaks left around keys and values in the stored text.
@@ -51,10 +51,10 @@ public class ZalrorixAppInfo {
             (AppInfoKeyEnv, AppEnv),
             (AppInfoKeyVersion, AppClientVersion),
             (AppInfoKeyConfigUrl, GmUrl),
-            (AppInfoKeyFeedbackUrlName, FeedbackUrl),
+            (AppInfoKeyFeedbackUrl, FeedbackUrl),
             (AppInfoKeyChannel, Channel),
             (AppInfoKeyCps, Cps),
-            (AppInfoBuildId, BuildId)
+            (AppInfoKeyBuildId, BuildId)
         ];
         foreach ((string key, string content) in configs) {
             // Blank values are skipped, so on Read those fields keep their defaults.
@@ -98,7 +98,7 @@ public class ZalrorixAppInfo {
                     GmUrl = fixedContent;
                     continue;
                 }
-                case AppInfoKeyFeedbackUrlName: {
+                case AppInfoKeyFeedbackUrl: {
                     FeedbackUrl = fixedContent;
                     continue;
                 }
@@ -110,7 +110,7 @@ public class ZalrorixAppInfo {
                     Cps = fixedContent;
                     continue;
                 }
-                case AppInfoBuildId: {
+                case AppInfoKeyBuildId: {
                     BuildId = fixedContent;
                     break;
                 }

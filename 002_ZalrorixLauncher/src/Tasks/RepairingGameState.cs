@@ -82,9 +82,9 @@ public class RepairingGameState(TaskState state) : BaseState<RepairingGameState>
 
         // Without a UrlRequest argument nothing is verified, no report is sent and the state is
         // not switched back.
-        if (argument is UrlRequest url)
+        if (argument is UrlRequest request)
         {
-            Table = await LoadFileTable(url);
+            Table = await LoadFileTable(request);
             if (Table is not null)
             {
                 for (var i = 0; i < Table.Count; i++)
@@ -159,15 +159,15 @@ public class RepairingGameState(TaskState state) : BaseState<RepairingGameState>
             Logger.LogWarning("Repair task stopped with an error: " + exception.Message);
         }
     }
-    private async Task<ZalrorixFileTable?> LoadFileTable(UrlRequest url)
+    private async Task<ZalrorixFileTable?> LoadFileTable(UrlRequest request)
     {
         // Files are fetched relative to the hash list, e.g. ".../hash.json" gives ".../files/" and
         // then ".../files/bin/a.dll".
-        Url = url.Url.Replace("hash.json", "files/");
-        using var req = new HttpClient();
+        Url = request.Url.Replace("hash.json", "files/");
+        using var client = new HttpClient();
         try
         {
-            using var response = await req.GetAsync(url.Url, cancellationToken: Token);
+            using var response = await client.GetAsync(request.Url, cancellationToken: Token);
             response.EnsureSuccessStatusCode();
             var text = await response.Content.ReadAsStringAsync(cancellationToken: Token);
             return JsonConvert.DeserializeObject<ZalrorixFileTable>(text);
@@ -184,10 +184,10 @@ public class RepairingGameState(TaskState state) : BaseState<RepairingGameState>
     {
         var url = Url + file.Path;
         Logger.LogInfo($"Starting repairing file \"{file.Path}\". Download at url: \"{url}\"");
-        using var req = new HttpClient();
+        using var client = new HttpClient();
         try
         {
-            using var response = await req.GetAsync(url, cancellationToken: Token);
+            using var response = await client.GetAsync(url, cancellationToken: Token);
             response.EnsureSuccessStatusCode();
             var buffer = await response.Content.ReadAsByteArrayAsync(cancellationToken: Token);
             if (localFile.Directory is not null && !localFile.Directory.Exists)

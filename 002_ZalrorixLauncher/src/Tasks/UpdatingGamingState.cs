@@ -68,7 +68,7 @@ public class UpdatingGamingState(TaskState state) : BaseState<UpdatingGamingStat
             {
                 Status = "downloading",
                 CurrentSize = args.ReceivedLength,
-                Speed = (int)args.BytesPreSecond,
+                Speed = (int)args.BytesPerSecond,
                 TotalSize = args.TotalLength,
                 GameVersion = installedInfo.AppClientVersion,
                 GameEnv = installedInfo.AppEnv,

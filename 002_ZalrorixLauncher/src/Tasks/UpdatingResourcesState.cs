@@ -44,7 +44,7 @@ public class UpdatingResourcesState(TaskState state) : BaseState<UpdatingGamingS
                     {
                         Status = "downloading",
                         CurrentSize = args.ReceivedLength,
-                        Speed = (int)args.BytesPreSecond,
+                        Speed = (int)args.BytesPerSecond,
                         TotalSize = args.TotalLength
                     });
                 },

@@ -3,11 +3,11 @@ namespace Zalrorix.Launcher.Components.Models;
 /// <summary>
 /// Download progress: lengths in bytes, speed in bytes per second.
 /// </summary>
-public class DownloadEventArgs(long totalLength, long receivedLength, float bytesPreSecond)
+public class DownloadEventArgs(long totalLength, long receivedLength, float bytesPerSecond)
 {
     public long TotalLength { get; } = totalLength;
 
     public long ReceivedLength { get; } = receivedLength;
 
-    public float BytesPreSecond { get; } = bytesPreSecond;
+    public float BytesPerSecond { get; } = bytesPerSecond;
 }
