@@ -65,8 +65,7 @@ namespace Zalrorix.LauncherUpdater
 
         private string GetLogDirectory()
         {
-            MainWindowViewModel viewModel = mainViewModel;
-            return viewModel?.LogDirectory;
+            return mainViewModel?.LogDirectory;
         }
     }
 }

@@ -77,7 +77,7 @@ namespace Zalrorix.LauncherUpdater.ViewModels
                 return false;
             }
 
-            String appDir = AppDomain.CurrentDomain.BaseDirectory;
+            string appDir = AppDomain.CurrentDomain.BaseDirectory;
             string zipPath = Path.Combine(appDir, "update.zip");
             Console.WriteLine(zipPath);
             try

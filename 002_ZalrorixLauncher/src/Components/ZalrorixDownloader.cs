@@ -232,7 +232,7 @@ namespace Zalrorix.Launcher.Components
                 {
                     throw new IOException($"Download interrupted. Received {downloadedBytes}/{fileSize} bytes.");
                 }
-            };
+            }
         }
 
         public async Task DownloadStream(Func<Stream, Task> onStreamReceived)

@@ -109,8 +109,7 @@ public class ZalrorixResourceCache {
     public long TotalSize {
         // Sum of all zip sizes in bytes across the four groups; throws if ResourceCache is null.
         get
-            => 0 +
-               ResourceCache.DllZip.Sum(p => p.Size) +
+            => ResourceCache.DllZip.Sum(p => p.Size) +
                ResourceCache.AssetsZip.Sum(p => p.Size) +
                ResourceCache.ClientStaticZip.Sum(p => p.Size) +
                ResourceCache.RawFileZip.Sum(p => p.Size);

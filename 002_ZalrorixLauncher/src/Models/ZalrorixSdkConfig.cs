@@ -89,8 +89,7 @@ public class ZalrorixSdkConfig {
     public static ZalrorixSdkConfig Read(string path) {
         if (File.Exists(path)) {
             string content = File.ReadAllText(path);
-            var cfg = JsonConvert.DeserializeObject<ZalrorixSdkConfig>(content);
-            return cfg;
+            return JsonConvert.DeserializeObject<ZalrorixSdkConfig>(content);
         }
 
         return null;

@@ -92,9 +92,8 @@ public class RepairingGameState(TaskState state) : BaseState<RepairingGameState>
                     if (Source.IsCancellationRequested)
                     {
                         return;
-                    };
-                    var file = Table[i];
-                    await CheckFile(file);
+                    }
+                    await CheckFile(Table[i]);
                     // Cancellation during a file check surfaces here as
                     // OperationCanceledException, which OnStop swallows.
                     Token.ThrowIfCancellationRequested();

@@ -125,7 +125,7 @@ public class LauncherTaskMachine
 
     public async Task RecoverState()
     {
-        var recoveredState = (TaskState?)AppRuntime.Preference?.StatusCache.LatestState ?? TaskState.Default;
+        var recoveredState = AppRuntime.Preference?.StatusCache.LatestState ?? TaskState.Default;
         // Background states are never resumed at start; the foreground state becomes Playing
         // if a game process is alive, else Default.
         CurrentState = BackgroundStates.Contains(recoveredState)
