@@ -35,7 +35,7 @@ public class LauncherSettings {
     public int MaxPendingExtractions { get; set; } = 2;
 
     /// <summary>
-    /// 限速 B/s
+    /// 限速 MB/s
     /// </summary>
     [JsonProperty("speed_limit")]
     public int SpeedLimit { get; set; }

@@ -8,7 +8,7 @@ using Zalrorix.Launcher.Utilities;
 namespace Zalrorix.Launcher.Tasks;
 
 [LauncherState(TaskState.UpdatingResource)]
-public class UpdatingResourcesState(TaskState state) : BaseState<UpdatingGamingState>(state)
+public class UpdatingResourcesState(TaskState state) : BaseState<UpdatingResourcesState>(state)
 {
     public override async Task OnInitAtStart()
     {

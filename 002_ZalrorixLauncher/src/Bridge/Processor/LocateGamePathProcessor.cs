@@ -6,7 +6,7 @@ using Zalrorix.Launcher.Utilities;
 namespace Zalrorix.Launcher.Bridge.Processor;
 
 [ProtocolProcessor("locate_game_path")]
-public class LocateGamePathProcessor : ProtocolProcessor<GameInitProcessor>
+public class LocateGamePathProcessor : ProtocolProcessor<LocateGamePathProcessor>
 {
     private Dictionary<LauncherEnv, List<string>> rules;
     
